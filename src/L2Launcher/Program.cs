@@ -71,6 +71,7 @@ namespace L2Launcher
                 if (System.IO.File.Exists(selfUpdated)) System.IO.File.Delete(selfUpdated);
             }
             catch { }
+            Settings.Load();
             Application.Run(new MainForm());
         }
     }

@@ -41,7 +41,7 @@ namespace L2Launcher
         {
             // The tick-based query parameter makes every URL unique, so no intermediate cache can
             // serve a stale manifest.
-            string url = BaseUrl + rel + (rel.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks;
+            string url = Settings.UpdateUrl + rel + (rel.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks;
             string s = await Http.GetStringAsync(url);
             return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }
                 .Deserialize<Dictionary<string, object>>(s);
@@ -71,8 +71,8 @@ namespace L2Launcher
 
         string LocalPath(string rel)
         {
-            string full = Path.Combine(root, rel.Replace('/', '\\'));
-            string baseDir = Path.GetFullPath(string.IsNullOrEmpty(root) ? "." : root).TrimEnd('\\', '/') + "\\";
+            string full = Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar));
+            string baseDir = Path.GetFullPath(string.IsNullOrEmpty(root) ? "." : root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             // Rejects manifest paths that resolve outside root, such as "../x" or an absolute
             // path; the trailing separator keeps "C:\game2" from passing as inside "C:\game".
             if (!Path.GetFullPath(full).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
@@ -121,7 +121,7 @@ namespace L2Launcher
                 string full = LocalPath(f.Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(full));
                 string tmp = full + ".part";
-                using (HttpResponseMessage resp = await Http.GetAsync(BaseUrl + "patch/" + f.Url, HttpCompletionOption.ResponseHeadersRead))
+                using (HttpResponseMessage resp = await Http.GetAsync(Settings.UpdateUrl + "patch/" + f.Url, HttpCompletionOption.ResponseHeadersRead))
                 {
                     resp.EnsureSuccessStatusCode();
                     using (Stream src = await resp.Content.ReadAsStreamAsync())
@@ -167,7 +167,7 @@ namespace L2Launcher
             // The offered version must be strictly newer; equal versions do not reinstall.
             if (new Version((string)l["version"]) <= new Version(currentVersion)) return false;
             string exe = Assembly.GetExecutingAssembly().Location;
-            byte[] data = await Http.GetByteArrayAsync(BaseUrl + "patch/" + (string)l["url"]);
+            byte[] data = await Http.GetByteArrayAsync(Settings.UpdateUrl + "patch/" + (string)l["url"]);
             string h;
             using (var sha = SHA256.Create()) h = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
             // A hash mismatch leaves the running executable untouched and reports no update.
