@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace SyvoTix
@@ -29,10 +28,7 @@ namespace SyvoTix
                     error = "Не найден файл клиента:\n" + exe;
                     return false;
                 }
-                string hash;
-                using (SHA256 sha = SHA256.Create())
-                using (FileStream fs = File.OpenRead(exe))
-                    hash = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
+                string hash = Patcher.Sha256File(exe);
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(service.Trim().TrimEnd('/') + "/jallenex/ticket?sha256=" + hash
                     + "&version=" + Uri.EscapeDataString(version ?? ""));
                 req.Timeout = 10000;

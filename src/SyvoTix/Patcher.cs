@@ -150,7 +150,7 @@ namespace SyvoTix {
             }
         }
 
-        static string Sha256File(string path)
+        internal static string Sha256File(string path)
         {
             using (SHA256 sha = SHA256.Create())
             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20))
