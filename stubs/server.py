@@ -10,7 +10,7 @@ Serves CONTENT_DIR on 127.0.0.1 and builds every answer from the real files ther
   /<folder>/manifest.txt  SyvoTix's manifest of that folder: "sha256|size|path" per file, plus a
                         "delete|path" line for each path listed in <folder>/deletes.txt
   /<folder>.zip         that folder zipped, when no such file exists
-  /jallenex/ticket      a protection ticket bound to ?sha256= (refused without one)
+  /[<folder>/]jallenex/ticket  a protection ticket bound to ?sha256= (refused without one)
   anything else         the file itself, with HTTP Range support
 It also listens on the login and game ports as the game server's stand-in.
 Usage: python3 stubs/server.py CONTENT_DIR [--port 8080] [--login-port 2106] [--game-port 7777]
@@ -96,7 +96,7 @@ class Handler(BaseHTTPRequestHandler):
             game = port_open(args.game_port)
             status = {"login": port_open(args.login_port), "game": game, "online": online if game else None}
             return self.send(200, json.dumps(status).encode(), "application/json")
-        if rel == "jallenex/ticket":
+        if rel == "jallenex/ticket" or rel.endswith("/jallenex/ticket"):
             query = parse_qs(url.query)
             client = query.get("sha256", [""])[0].lower()
             if not re.fullmatch("[0-9a-f]{64}", client):

@@ -115,6 +115,8 @@ namespace SyvoTix
 
         /* автообновление */
         private bool updating, updateFailed;
+        // --autostart-game waits for the start-up update check and is dropped once that ends.
+        private bool autostart;
         /// <summary>
         /// These are volatile because background download and check loops poll them.
         /// </summary>
@@ -174,7 +176,7 @@ namespace SyvoTix
 
             Wire();
             string startPage = ArgValue(args, "--page");
-            bool autostart = args != null && Array.IndexOf(args, "--autostart-game") >= 0;
+            autostart = args != null && Array.IndexOf(args, "--autostart-game") >= 0;
 
             // The window handle only exists from here on. The scale steps are rebuilt because
             // Refresh with the real handle can change the monitor data they rely on.
@@ -205,7 +207,7 @@ namespace SyvoTix
                 else if (startPage == "settings") ShowPage(2);
                 // ApplicationIdle lets the first layout and render finish before Launch, which may
                 // block in an Ask dialog.
-                if (autostart) w.Dispatcher.BeginInvoke((Action)Launch, DispatcherPriority.ApplicationIdle);
+                if (autostart && !updating) { autostart = false; w.Dispatcher.BeginInvoke((Action)Launch, DispatcherPriority.ApplicationIdle); }
             };
             w.Closing += delegate(object s, System.ComponentModel.CancelEventArgs e)
             {
@@ -1007,6 +1009,8 @@ namespace SyvoTix
         private void FinishUpdate(string error, int updated, bool restart, bool gameRunning)
         {
             updating = false;
+            bool startGame = autostart && error == null && !restart;
+            autostart = false;
             btnCancelUpdate.Visibility = Visibility.Collapsed;
             SetPlayBusy(false);
             // Scale steps are rebuilt after files changed without a restart.
@@ -1030,6 +1034,7 @@ namespace SyvoTix
             // News is reloaded because an update may have replaced news.txt.
             if (updated > 0) LoadNews();
             RunFileVerification();
+            if (startGame) w.Dispatcher.BeginInvoke((Action)Launch, DispatcherPriority.ApplicationIdle);
         }
 
         private void RestartSelf()

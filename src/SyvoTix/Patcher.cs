@@ -53,8 +53,8 @@ namespace SyvoTix {
                 return "Адрес сервера обновлений должен начинаться с http:// или https://: " + url;
             if (u.Host.Length == 0 || url.Trim().IndexOf(' ') >= 0)
                 return "В адресе сервера обновлений нет имени сервера или есть пробелы: " + url;
-            if (u.Query.Length > 0 || u.Fragment.Length > 0)
-                return "Адрес сервера обновлений должен вести на папку, без «?» и «#»: " + url;
+            if (u.Fragment.Length > 0)
+                return "Адрес сервера обновлений должен вести на папку, без «#»: " + url;
             return null;
         }
 

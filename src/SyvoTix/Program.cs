@@ -91,6 +91,7 @@ namespace SyvoTix
                 finally { if (xamlStream != null) xamlStream.Dispose(); }
 
                 Launcher launcher = new Launcher(win, args);
+                win.Closed += (s, e) => app.Shutdown();
 
                 Thread waiter = new Thread(() =>
                 {

@@ -113,7 +113,8 @@ namespace Launchers.Tests
             Assert.False(File.Exists(Local("system/old.dat")));
             Assert.True(File.Exists(Path.Combine(root, "..", "keep.dat")));
             Assert.Null(Patcher.UrlProblem("https://upd.example/patch"));
-            foreach (string bad in new[] { "ftp://upd.example/p", "http://upd.example/p?x=1", "http://upd example/p", "patch" })
+            Assert.Null(Patcher.UrlProblem("http://upd.example/client.zip?x=1"));
+            foreach (string bad in new[] { "ftp://upd.example/p", "http://upd.example/p#x", "http://upd example/p", "patch" })
                 Assert.NotNull(Patcher.UrlProblem(bad));
         }
 
