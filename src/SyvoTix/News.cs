@@ -61,7 +61,7 @@ namespace SyvoTix
         public static string Hash(string text)
         {
             using (SHA256 sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? ""))).Replace("-", "").ToLowerInvariant();
+                return Patcher.Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? "")));
         }
     }
 }

@@ -81,7 +81,7 @@ namespace SyvoTix {
             WebException last = null;
             foreach (string b in bases)
             {
-                if (!LauncherConfig.IsWebUrl(b) || UrlProblem(b) != null) continue;
+                if (UrlProblem(b) != null) continue;
                 try
                 {
                     string text = FetchManifest(b);
@@ -157,7 +157,7 @@ namespace SyvoTix {
                 return Hex(sha.ComputeHash(fs));
         }
 
-        static string Hex(byte[] h) { return BitConverter.ToString(h).Replace("-", "").ToLowerInvariant(); }
+        internal static string Hex(byte[] h) { return BitConverter.ToString(h).Replace("-", "").ToLowerInvariant(); }
 
         static void LoadCache()
         {
@@ -323,9 +323,10 @@ namespace SyvoTix {
                 foreach (ZipArchiveEntry e in zip.Entries)
                 {
                     if (cancelled()) throw new OperationCanceledException("Обновление отменено.");
-                    // CleanPath refuses "..", rooted and drive paths, so every entry lands under root.
+                    // CleanPath refuses "..", rooted and drive paths, so every entry lands under root;
+                    // a folder entry ends in '/' and is refused as an empty part.
                     string rel = CleanPath(e.FullName.Replace('\\', '/'));
-                    if (rel == null || e.FullName.EndsWith("/")) continue;
+                    if (rel == null) continue;
                     string dest = Under(root, rel);
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     if (File.Exists(dest)) File.SetAttributes(dest, FileAttributes.Normal);
