@@ -138,10 +138,10 @@ namespace L2Launcher
                 psi.EnvironmentVariables["L2SC"] = ShortcutPath;
                 psi.EnvironmentVariables["L2EXE"] = exe;
                 psi.EnvironmentVariables["L2WD"] = Path.GetDirectoryName(exe);
-                Process p = Process.Start(psi);
                 // Waits at most 15 s; if it times out, PowerShell keeps running and this method
                 // returns.
-                if (p != null) p.WaitForExit(15000);
+                using (Process p = Process.Start(psi))
+                    if (p != null) p.WaitForExit(15000);
             }
             catch { /* не критично */ }
         }

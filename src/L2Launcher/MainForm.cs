@@ -136,6 +136,9 @@ namespace L2Launcher
             // A press on a label is stored in form coordinates by adding the label offset, the
             // same space the form's MouseMove uses.
             l.MouseDown += (s, e) => { drag = new Point(e.X + l.Left, e.Y + l.Top); };
+            // The label captures the mouse after the press, so its moves are passed on to the
+            // form's MouseMove in form coordinates.
+            l.MouseMove += (s, e) => OnMouseMove(new MouseEventArgs(e.Button, e.Clicks, e.X + l.Left, e.Y + l.Top, e.Delta));
         }
 
         void Btn(Button b, string text, int x, int y, int w, int h, EventHandler click, bool flat = false)
@@ -305,9 +308,10 @@ namespace L2Launcher
                 SetStatus(statusGame, "Game", (bool)j["game"]);
                 // A missing or null "online" value blanks the player count instead of showing
                 // zero.
-                statusOnline.Text = j["online"] != null ? Convert.ToInt32(j["online"]) + " " + Strings.S(9) : "";
+                statusOnline.Text = j.TryGetValue("online", out object online) && online != null ? Convert.ToInt32(online) + " " + Strings.S(9) : "";
             }
-            catch { statusLogin.Text = Strings.S(14); statusLogin.ForeColor = Bad; }
+            // A failed refresh also drops the game state and count of the last one that worked.
+            catch { statusLogin.Text = Strings.S(14); statusLogin.ForeColor = Bad; statusGame.Text = "Game: …"; statusGame.ForeColor = Mute; statusOnline.Text = ""; }
         }
 
         internal static void SetStatus(Label l, string name, bool up)

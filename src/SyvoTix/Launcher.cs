@@ -1841,19 +1841,22 @@ namespace SyvoTix
                 if (!started)
                 {
                     if (switched) { GameDisplay.RestoreDesktop(); desktopSwitched = false; activeStep = null; }
-                    if (inputApplied) { InputStateGuard.Restore(); inputApplied = false; }
+                    // While an earlier game is still watched, its overrides stay; CheckGameEnded
+                    // restores them when it ends.
+                    if (inputApplied && gameWatch == null) { InputStateGuard.Restore(); inputApplied = false; }
                     // The wrapper is removed only if no client from this folder is running,
                     // because a running client still uses it.
                     if (wrapperApplied && FindClientProcesses(ClientExe).Count == 0) { GameDisplay.CleanupLegacySharp(SystemDir); wrapperApplied = false; }
                     launching = false;
                     SetPlayBusy(false);
                     ShowFileState();
+                    // This runs after launching is cleared on purpose, because StartUpdateCheck
+                    // refuses to start while launching is still true. It sits in the finally
+                    // block, since both requests for it return from the try block.
+                    if (goCheckUpdates)
+                        StartUpdateCheck();
                 }
             }
-            // This runs after the finally block on purpose. By then the finally has cleared
-            // launching, and StartUpdateCheck refuses to start while launching is still true.
-            if (goCheckUpdates)
-                StartUpdateCheck();
         }
 
         /* Смена частоты держится, пока запущен клиент. */
