@@ -175,10 +175,21 @@ namespace SyvoTix {
             catch (Exception ex) { CrashLog.Write("patch cache load", ex); }
         }
 
+        static string Stamp(FileInfo fi)
+        {
+            return fi.Length.ToString(CultureInfo.InvariantCulture) + "|" + fi.LastWriteTimeUtc.Ticks.ToString(CultureInfo.InvariantCulture);
+        }
+
+        // Records a known hash for the file as it is now.
+        static void Remember(FileInfo fi, string h)
+        {
+            lock (cacheLock) { LoadCache(); cache[fi.FullName] = Stamp(fi) + "|" + h; cacheDirty = true; }
+        }
+
         // SHA-256 of the file, taken from the cache while its size and write time are unchanged.
         static string CachedHash(FileInfo fi)
         {
-            string stamp = fi.Length.ToString(CultureInfo.InvariantCulture) + "|" + fi.LastWriteTimeUtc.Ticks.ToString(CultureInfo.InvariantCulture);
+            string stamp = Stamp(fi);
             string v;
             lock (cacheLock)
             {
@@ -186,7 +197,7 @@ namespace SyvoTix {
                 if (cache.TryGetValue(fi.FullName, out v) && v.StartsWith(stamp + "|")) return v.Substring(stamp.Length + 1);
             }
             string h = Sha256File(fi.FullName);
-            lock (cacheLock) { cache[fi.FullName] = stamp + "|" + h; cacheDirty = true; }
+            Remember(fi, h);
             return h;
         }
 
@@ -269,7 +280,8 @@ namespace SyvoTix {
             bool self = string.Equals(Path.GetFullPath(entry.LocalPath), Path.GetFullPath(exe), StringComparison.OrdinalIgnoreCase);
             if (self) Replace(exe, exe + ".old");
             Replace(part, entry.LocalPath);
-            CachedHash(new FileInfo(entry.LocalPath));
+            // The hash was just checked while downloading, so the file is not read again.
+            Remember(new FileInfo(entry.LocalPath), entry.Sha256);
             return self;
         }
 
