@@ -93,12 +93,12 @@ namespace SyvoTix
                     Native.MONITORINFO mi = Native.NewMonitorInfo();
                     if (Native.GetMonitorInfo(mon, ref mi)) {
                         int mw = mi.rcMonitor.Right - mi.rcMonitor.Left, mh = mi.rcMonitor.Bottom - mi.rcMonitor.Top;
-                        int ww2 = mi.rcWork.Right - mi.rcWork.Left, wh2 = mi.rcWork.Bottom - mi.rcWork.Top;
+                        int ww = mi.rcWork.Right - mi.rcWork.Left, wh = mi.rcWork.Bottom - mi.rcWork.Top;
                         // The monitor work area is taken only while the monitor has the native
                         // size. When the desktop is switched, its rectangles are in the lower
                         // mode's pixels.
-                        if (mw == NativeW && mh == NativeH && ww2 > 0 && wh2 > 0) {
-                            WorkLeft = mi.rcWork.Left; WorkTop = mi.rcWork.Top; WorkW = ww2; WorkH = wh2;
+                        if (mw == NativeW && mh == NativeH && ww > 0 && wh > 0) {
+                            WorkLeft = mi.rcWork.Left; WorkTop = mi.rcWork.Top; WorkW = ww; WorkH = wh;
                         }
                     }
                     try {
@@ -427,10 +427,10 @@ namespace SyvoTix
                 // with the wrapper's settings. The file is written even when empty, because its
                 // presence marks the wrapper as installed here.
                 if (!File.Exists(statePath) && opt != null) {
-                    string s0 = GetIni(opt.Text, "S30DOFBOX"), s1 = GetIni(opt.Text, "RefreshRate");
+                    string dofBox = GetIni(opt.Text, "S30DOFBOX"), refreshRate = GetIni(opt.Text, "RefreshRate");
                     string stateTxt = "";
-                    if (!String.IsNullOrEmpty(s0)) stateTxt += "S30DOFBOX=" + s0 + "\r\n";
-                    if (!String.IsNullOrEmpty(s1)) stateTxt += "RefreshRate=" + s1 + "\r\n";
+                    if (!String.IsNullOrEmpty(dofBox)) stateTxt += "S30DOFBOX=" + dofBox + "\r\n";
+                    if (!String.IsNullOrEmpty(refreshRate)) stateTxt += "RefreshRate=" + refreshRate + "\r\n";
                     File.WriteAllText(statePath, stateTxt, new System.Text.UTF8Encoding(false));
                 }
                 // The wrapper outputs at the windowed box client size or the full native screen,
@@ -469,18 +469,18 @@ namespace SyvoTix
                     } else {
                         // Largest viewport the game may keep: the work area minus 16 wide and 44
                         // high.
-                        int notW = Math.Max(MinGameWidth,  Even(WorkW - 16));
-                        int notH = Math.Max(MinGameHeight, Even(WorkH - 44));
-                        int cur = ParseInt(GetIni(opt.Text, "GamePlayViewportX"));
+                        int maxW = Math.Max(MinGameWidth,  Even(WorkW - 16));
+                        int maxH = Math.Max(MinGameHeight, Even(WorkH - 44));
+                        int curW = ParseInt(GetIni(opt.Text, "GamePlayViewportX"));
                         int curH = ParseInt(GetIni(opt.Text, "GamePlayViewportY"));
                         bool looksBorderless = String.Equals(GetIni(opt.Text, "UseBorderlessWindow"), "True", StringComparison.OrdinalIgnoreCase);
                         bool dpiUnaware = IsDpiUnawareLayer(exePath);
                         // A borderless or DPI-unaware setup, or a missing or oversized viewport,
                         // is reset to 94% by 92% of that limit. With a 1920x1040 work area this
                         // gives 1790x916.
-                        if (looksBorderless || dpiUnaware || cur <= 0 || curH <= 0 || cur > notW || curH > notH) {
-                            int w = Math.Max(MinGameWidth,  Even(notW * 0.94));
-                            int h = Math.Max(MinGameHeight, Even(notH * 0.92));
+                        if (looksBorderless || dpiUnaware || curW <= 0 || curH <= 0 || curW > maxW || curH > maxH) {
+                            int w = Math.Max(MinGameWidth,  Even(maxW * 0.94));
+                            int h = Math.Max(MinGameHeight, Even(maxH * 0.92));
                             opt.Text = SetIni(opt.Text, "GamePlayViewportX", w.ToString(System.Globalization.CultureInfo.InvariantCulture));
                             opt.Text = SetIni(opt.Text, "GamePlayViewportY", h.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         }
@@ -605,15 +605,15 @@ namespace SyvoTix
                 if (k == null) return;
                 string cur = k.GetValue(target) as string;
 
-                List<string> out2 = new List<string>();
+                List<string> flags = new List<string>();
                 foreach (string tok in (cur ?? "").Split(new char[] { ' ' })) {
                     string u = tok.Trim().ToUpperInvariant();
                     if (u.Length == 0 || u == "~" || u == "HIGHDPIAWARE" || u == "DPIUNAWARE"
                             || u == "GDIDPISCALING") continue;
-                    out2.Add(tok.Trim());
+                    flags.Add(tok.Trim());
                 }
-                out2.Add(layer);
-                string want = "~ " + String.Join(" ", out2.ToArray());
+                flags.Add(layer);
+                string want = "~ " + String.Join(" ", flags.ToArray());
                 if (want != cur) k.SetValue(target, want, RegistryValueKind.String);
             }
         }

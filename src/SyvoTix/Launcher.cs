@@ -576,17 +576,17 @@ namespace SyvoTix
             foreach (string chip in cfg.Chips)
             {
                 string value = chip, unit = "";
-                int sp2 = chip.LastIndexOf(' ');
+                int lastSpace = chip.LastIndexOf(' ');
                 // "Опыт x50" or "Шанс 70%" become a large unit line over a small label. A chip
                 // without such a suffix shows only the label.
-                if (sp2 > 0 && Regex.IsMatch(chip.Substring(sp2 + 1), @"^[xXхХ]?\d+[%]?$"))
-                { unit = chip.Substring(sp2 + 1); value = chip.Substring(0, sp2).Trim(); }
+                if (lastSpace > 0 && Regex.IsMatch(chip.Substring(lastSpace + 1), @"^[xXхХ]?\d+[%]?$"))
+                { unit = chip.Substring(lastSpace + 1); value = chip.Substring(0, lastSpace).Trim(); }
                 Border tile = new Border { CornerRadius = new CornerRadius(14), Background = Br("#17FFFFFF"), BorderBrush = Br("#1FFFFFFF"),
                     BorderThickness = new Thickness(1), Padding = new Thickness(16, 10, 18, 12), Margin = new Thickness(0, 0, 10, 0), MinWidth = 104 };
-                StackPanel sp3 = new StackPanel();
-                if (unit.Length > 0) sp3.Children.Add(new TextBlock { Text = unit, FontSize = 25, FontWeight = FontWeights.Bold, Foreground = textPrimary });
-                sp3.Children.Add(new TextBlock { Text = value.ToUpper(), FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = textSecondary, Margin = new Thickness(0, 1, 0, 0) });
-                tile.Child = sp3;
+                StackPanel stack = new StackPanel();
+                if (unit.Length > 0) stack.Children.Add(new TextBlock { Text = unit, FontSize = 25, FontWeight = FontWeights.Bold, Foreground = textPrimary });
+                stack.Children.Add(new TextBlock { Text = value.ToUpper(), FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = textSecondary, Margin = new Thickness(0, 1, 0, 0) });
+                tile.Child = stack;
                 rateTiles.Children.Add(tile);
             }
         }
@@ -1740,9 +1740,8 @@ namespace SyvoTix
                 }
                 if (missingFiles > 0)
                 {
-                    string wMsg = "Не хватает файлов клиента";
-                    string wText = "Не найдено файлов: " + missingFiles + " из " + totalFiles + ". Игра может не запуститься или вылететь.\n\nСписок файлов — в «Настройках».";
-                    if (Ask(wMsg, wText, "Всё равно запустить", "Отмена") != 0) return;
+                    if (Ask("Не хватает файлов клиента", "Не найдено файлов: " + missingFiles + " из " + totalFiles
+                        + ". Игра может не запуститься или вылететь.\n\nСписок файлов — в «Настройках».", "Всё равно запустить", "Отмена") != 0) return;
                 }
                 string guardErr;
                 if (!JalleNexClient.CheckAndIssueTicket(clientDir, cfg.PatchUrl, extraCfg.WebUrl,
@@ -1787,10 +1786,10 @@ namespace SyvoTix
                             activeStep = step;
                         }
                     }
-                    catch (Exception sex)
+                    catch (Exception ex)
                     {
-                        CrashLog.Write("switch display", sex);
-                        int c = Ask("Не удалось увеличить масштаб", sex.Message + "\n\nЗапустить игру без смены разрешения экрана?", "Запустить", "Отмена");
+                        CrashLog.Write("switch display", ex);
+                        int c = Ask("Не удалось увеличить масштаб", ex.Message + "\n\nЗапустить игру без смены разрешения экрана?", "Запустить", "Отмена");
                         if (c != 0) return;
                         // The fallback is a native-resolution 100% step, so the game starts
                         // without any mode change.
