@@ -20,7 +20,7 @@ namespace SyvoTix
         /// </summary>
         const string WrapperStateFile    = "pelrorix-gfx.state";
         /// <summary>
-        /// First line of the written config. CleanupLegacySharp treats a config that starts with it
+        /// First line of the written config. CleanupWrapper treats a config that starts with it
         /// as its own, so it must stay the first line.
         /// </summary>
         const string WrapperConfBanner   = "; Front x100 crisp display scaling profile";
@@ -450,7 +450,7 @@ namespace SyvoTix
                     opt.Save();
                 }
             } else {
-                if (canCleanWrapper) CleanupLegacySharp(sysDir);
+                if (canCleanWrapper) CleanupWrapper(sysDir);
                 // Reloaded because the cleanup may have restored saved keys into Option.ini, and
                 // saving the earlier copy would overwrite them.
                 opt = OptionFile.Load(Path.Combine(sysDir, "Option.ini"));
@@ -494,7 +494,7 @@ namespace SyvoTix
             SetDpiLayer(exePath, "HIGHDPIAWARE");
         }
 
-        public static void CleanupLegacySharp(string sysDir)
+        public static void CleanupWrapper(string sysDir)
         {
             try {
                 // The old folder sits beside sysDir. Only its known files are deleted, and the

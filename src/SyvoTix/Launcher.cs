@@ -1765,7 +1765,7 @@ namespace SyvoTix
                 // Legacy files are cleaned only when no client from this folder is running. The
                 // last argument of Apply carries the same condition.
                 if (existing.Count == 0)
-                    GameDisplay.CleanupLegacySharp(systemDir);
+                    GameDisplay.CleanupWrapper(systemDir);
 
                 // If the desktop is already switched for a running client, a second window reuses
                 // that step so both match the current screen mode.
@@ -1845,7 +1845,7 @@ namespace SyvoTix
                     if (inputApplied && gameWatch == null) { InputStateGuard.Restore(); inputApplied = false; }
                     // The wrapper is removed only if no client from this folder is running,
                     // because a running client still uses it.
-                    if (wrapperApplied && FindClientProcesses(ClientExe).Count == 0) { GameDisplay.CleanupLegacySharp(SystemDir); wrapperApplied = false; }
+                    if (wrapperApplied && FindClientProcesses(ClientExe).Count == 0) { GameDisplay.CleanupWrapper(SystemDir); wrapperApplied = false; }
                     launching = false;
                     SetPlayBusy(false);
                     ShowFileState();
@@ -1888,7 +1888,7 @@ namespace SyvoTix
                 desktopSwitched = false;
                 activeStep = null;
             }
-            if (wrapperApplied && !string.IsNullOrEmpty(watchedSysDir)) { GameDisplay.CleanupLegacySharp(watchedSysDir); wrapperApplied = false; }
+            if (wrapperApplied && !string.IsNullOrEmpty(watchedSysDir)) { GameDisplay.CleanupWrapper(watchedSysDir); wrapperApplied = false; }
             // Without a mode switch there is nothing to wait for, and the launcher either quits
             // (if it was hidden by a close request) or shows the file state.
             if (!wasSwitched)
